@@ -1,6 +1,8 @@
 // The start: runs the stand-in game with the five mods on both sides, acts each job's trigger once and
-// prints what came back, then shuts the game down.
+// prints what came back, then shuts the game down. Each job is a class beside this file with a Setup
+// (the world it needs, before the game starts) and a Run (its trigger and what came back).
 using System;
+using Vintagestory.API.Server;
 using Vintagestory.Host;
 
 namespace Host
@@ -11,9 +13,13 @@ namespace Host
         {
             var game = new StandInGame();
             Console.WriteLine($"ModConfig folder: {game.ModConfigPath}");
+            // Setup of each job:
+
             game.Start();
-            game.JoinPlayer("player", "controlserver");
-            game.RunFor(200);
+            Player player = game.JoinPlayer("player", Privilege.controlserver);
+            game.RunFor(100);
+            // Run of each job:
+
             game.Dispose();
         }
     }
