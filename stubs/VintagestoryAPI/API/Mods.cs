@@ -80,8 +80,8 @@ namespace Vintagestory.API.Common
 
     public class ModLoader : IModLoader
     {
-        internal readonly List<Mod> Mods = new();
-        internal readonly List<ModSystem> Systems = new();
+        public readonly List<Mod> Mods = new();
+        public readonly List<ModSystem> Systems = new();
 
         public Mod GetMod(string modID) => Mods.FirstOrDefault(mod => mod.Info.ModID == modID);
 

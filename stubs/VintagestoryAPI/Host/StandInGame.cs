@@ -273,11 +273,11 @@ namespace Vintagestory.Host
             Client.Events.TriggerMouseDown(new MouseEvent { Button = button });
         }
 
-        /// <summary>Shift-click as the game does it: the whole stack into the first slot of an open inventory that takes it.</summary>
+        /// <summary>Shift-click as the game does it: the whole stack into the first slot that takes it, of the last opened inventory first.</summary>
         public int ShiftClick(Player player, ItemSlot sourceSlot)
         {
             var op = new ItemStackMoveOperation(Server.World, EnumMouseButton.Left, EnumModifierKey.SHIFT, EnumMergePriority.AutoMerge, sourceSlot.StackSize);
-            ItemSlot target = player.Inventory.OpenedInventories.Where(inventory => inventory != sourceSlot.Inventory)
+            ItemSlot target = player.Inventory.OpenedInventories.Reverse().Where(inventory => inventory != sourceSlot.Inventory)
                 .SelectMany(inventory => inventory).FirstOrDefault(slot => slot.CanTakeFrom(sourceSlot));
             return target == null ? 0 : sourceSlot.TryPutInto(target, ref op);
         }

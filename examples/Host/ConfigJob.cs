@@ -1,0 +1,64 @@
+// BloodTrail's config job: the server's config reaches the joining player, the ConfigLib server page saves
+// an edited value through the server, and Integrated Mod Manager's event reloads a changed client file.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.Host;
+
+namespace Host
+{
+    public static class ConfigJob
+    {
+        /// <summary>The user opens the server page's "Bleed damage" section.</summary>
+        public static void Setup(StandInGame game)
+        {
+            ImGui("OpenHeaders").Add(Lang.Get("bloodtrail:Config.Setting.Tab.DOT"));
+        }
+
+        public static void Run(StandInGame game, Player player)
+        {
+            int duration = Core("ConfigServer").BleedingDuration;
+            string clientFile = Path.Combine(game.ModConfigPath, "BloodTrail-Client.json");
+            string clientJson = File.ReadAllText(clientFile);
+            Console.WriteLine($"BloodTrail: the client holds the server's BleedingDuration {duration}");
+
+            ImGui("Typed")["Bleeding duration"] = 20;
+            Console.WriteLine("BloodTrail server page:\n" + string.Join("\n", Draw(game, null)));
+            Draw(game, "Save");
+            var file = JObject.Parse(File.ReadAllText(Path.Combine(game.ModConfigPath, "BloodTrail-Server.json")));
+            Console.WriteLine($"BloodTrail: after Save, BloodTrail-Server.json has BleedingDuration {file["BleedingDuration"]}, the client's copy {Core("ConfigServer").BleedingDuration}");
+
+            File.WriteAllText(clientFile, """{ "BleedTickInMS": 200 }""");
+            Reload(game);
+            Console.WriteLine($"BloodTrail: after imm.bloodtrail, the client's BleedTickInMS is {Core("ConfigClient").BleedTickInMS}");
+
+            // Both files back as they were, for the jobs after this one.
+            ImGui("Typed")["Bleeding duration"] = duration;
+            Draw(game, null);
+            Draw(game, "Save");
+            File.WriteAllText(clientFile, clientJson);
+            Reload(game);
+        }
+
+        private static void Reload(StandInGame game) => ((dynamic)System(game, "IntegratedModManagerSystem")).OnConfigFileChanged("bloodtrail");
+
+        private static dynamic ImGui(string field) => AccessTools.TypeByName("ImGuiNET.ImGui").GetField(field).GetValue(null);
+
+        private static dynamic Core(string name) => AccessTools.TypeByName("BloodTrail.Core").GetProperty(name).GetValue(null);
+
+        private static ModSystem System(StandInGame game, string typeName) => game.Client.Loader.Systems.First(system => system.GetType().Name == typeName);
+
+        private static List<string> Draw(StandInGame game, string button)
+        {
+            ModSystem configLib = System(game, "ConfigLibModSystem");
+            object buttons = Activator.CreateInstance(configLib.GetType().Assembly.GetType("ConfigLib.ControlButtons"));
+            buttons.GetType().GetField(button ?? "Save").SetValue(buttons, button != null);
+            return (List<string>)configLib.GetType().GetMethod("Draw").Invoke(configLib, new[] { Lang.Get("bloodtrail:bloodtrail-server"), buttons });
+        }
+    }
+}
