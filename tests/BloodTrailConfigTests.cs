@@ -127,6 +127,11 @@ namespace Tests
             ((dynamic)immServer).OnConfigFileChanged("bloodtrail");
             Assert.NotSame(before, Core("ConfigServer"));
             Assert.Equal(30, Core("OriginalConfigServer").BleedingDuration);
+
+            Game.Dispose();
+            WriteConfig("BloodTrail-Client.json", """{ "BleedTickInMS": 300 }""");
+            ((dynamic)immClient).OnConfigFileChanged("bloodtrail");
+            Assert.Equal(200, Core("ConfigClient").BleedTickInMS);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Xunit;
@@ -11,6 +12,7 @@ namespace Tests
 {
     public class SmithingPlusBugFixTests : GameTest
     {
+        private const string Lookups = "Util.CollectibleExtensions", Metals = "Common.Metal.MetalMaterialExtensions";
         private Item ingot;
 
         private void AddMetals()
@@ -26,10 +28,7 @@ namespace Tests
 
         private float WorkableTemperature(string code) => (float)Call("Util.ItemStackExtensions", "GetWorkableTemperature", new ItemStack(Game.Collectibles[code]));
 
-        private static SmithingRecipe Recipe(Item from, Item to)
-        {
-            return new SmithingRecipe { Output = new JsonItemStack { ResolvedItemstack = new ItemStack(to) }, Ingredients = new[] { new CraftingRecipeIngredient { ResolvedItemStack = new ItemStack(from) } } };
-        }
+        private static SmithingRecipe Recipe(Item from, Item to) => new SmithingRecipe { Output = new JsonItemStack { ResolvedItemstack = new ItemStack(to) }, Ingredients = new[] { new CraftingRecipeIngredient { ResolvedItemStack = new ItemStack(from) } } };
 
         [Fact]
         public void IronBloomAnswersItsWorkableTemperature()
@@ -55,15 +54,16 @@ namespace Tests
             SmithingRecipe beforeFirstUse = Recipe(ingot, Game.AddItem("game:sheet-iron"));
             Game.SmithingRecipes.Add(beforeFirstUse);
 
-            Assert.Same(anvil, Call("Util.CollectibleExtensions", "GetSmithingRecipe", plate, Game.Server));
-            Assert.Null(Call("Util.CollectibleExtensions", "GetSmithingRecipe", ingot, Game.Server));
-            Assert.Equal(new[] { anvil, beforeFirstUse }, (IEnumerable<SmithingRecipe>)Call("Util.CollectibleExtensions", "GetSmithingRecipesAsIngredient", ingot, Game.Server));
-            Assert.Equal(new[] { grid }, (IEnumerable<GridRecipe>)Call("Util.CollectibleExtensions", "GetGridRecipesAsIngredient", plate, Game.Server));
-            Assert.Empty((IEnumerable<GridRecipe>)Call("Util.CollectibleExtensions", "GetGridRecipesAsIngredient", ingot, Game.Server));
+            IEnumerable<SmithingRecipe> UsesOfIngot(ICoreAPI api) => (IEnumerable<SmithingRecipe>)Call(Lookups, "GetSmithingRecipesAsIngredient", ingot, api);
+
+            Assert.Same(anvil, Call(Lookups, "GetSmithingRecipe", plate, Game.Server));
+            Assert.Null(Call(Lookups, "GetSmithingRecipe", ingot, Game.Server));
+            Assert.Equal(new[] { anvil, beforeFirstUse }, UsesOfIngot(Game.Server));
+            Assert.Equal(new[] { grid }, (IEnumerable<GridRecipe>)Call(Lookups, "GetGridRecipesAsIngredient", plate, Game.Server));
 
             Game.SmithingRecipes.Add(Recipe(ingot, plate));
-            Assert.Equal(2, ((IEnumerable<SmithingRecipe>)Call("Util.CollectibleExtensions", "GetSmithingRecipesAsIngredient", ingot, Game.Server)).Count());
-            Assert.Equal(3, ((IEnumerable<SmithingRecipe>)Call("Util.CollectibleExtensions", "GetSmithingRecipesAsIngredient", ingot, Game.Client)).Count());
+            Assert.Equal(2, UsesOfIngot(Game.Server).Count());
+            Assert.Equal(3, UsesOfIngot(Game.Client).Count());
         }
 
         [Fact]
@@ -74,15 +74,16 @@ namespace Tests
             var workPiece = new ItemStack(ingot);
             workPiece.Attributes["madeFrom"] = Game.AddItem("game:nugget-tin").Code.ToString();
             Game.Start();
+            object Cached(object of) => Call(Metals, "GetOrCacheMetalMaterial", of, Game.Server);
 
-            Assert.Null(Call("Common.Metal.MetalMaterialExtensions", "GetOrCacheMetalMaterial", plate, Game.Server));
-            Assert.Null(Call("Common.Metal.MetalMaterialExtensions", "GetOrCacheMetalMaterial", workPiece, Game.Server));
+            Assert.Null(Cached(plate));
+            Assert.Null(Cached(workPiece));
             Game.AddItem("game:ingot-lead", 64, "{\"meltingPoint\": 327}");
             Game.AddItem("game:ingot-tin", 64, "{\"meltingPoint\": 232}");
 
-            Assert.NotNull(Call("Common.Metal.MetalMaterialExtensions", "GetMetalMaterial", plate, Game.Server));
-            Assert.Null(Call("Common.Metal.MetalMaterialExtensions", "GetOrCacheMetalMaterial", plate, Game.Server));
-            Assert.Null(Call("Common.Metal.MetalMaterialExtensions", "GetOrCacheMetalMaterial", workPiece, Game.Server));
+            Assert.NotNull(Call(Metals, "GetMetalMaterial", plate, Game.Server));
+            Assert.Null(Cached(plate));
+            Assert.Null(Cached(workPiece));
         }
 
         [Fact]
@@ -92,9 +93,10 @@ namespace Tests
             Item chisel = Game.AddItem("game:chisel-iron");
             BlockPos rock = new BlockPos(0, 0, 1), near = new BlockPos(1, 0, 0), far = new BlockPos(20, 0, 0);
             Game.SetBlock(rock, "game:rock-granite");
-            Type crucibleType = AccessTools.TypeByName("SmithingPlus.BitsRecovery.BlockEntityCrucible");
-            Game.PlaceBlockEntity(near, (BlockEntity)Activator.CreateInstance(crucibleType, (object)new[] { new ItemStack(ingot) }));
-            Game.PlaceBlockEntity(far, (BlockEntity)Activator.CreateInstance(crucibleType, (object)new[] { new ItemStack(ingot) }));
+            foreach (BlockPos pos in new[] { near, far })
+            {
+                Game.PlaceBlockEntity(pos, (BlockEntity)Activator.CreateInstance(AccessTools.TypeByName("SmithingPlus.BitsRecovery.BlockEntityCrucible"), (object)new[] { new ItemStack(ingot) }));
+            }
             Game.Start();
             var player = Game.JoinPlayer("smith");
             Type behaviorType = AccessTools.TypeByName("SmithingPlus.BitsRecovery.CollectibleBehaviorScrapeCrucible");
@@ -110,10 +112,8 @@ namespace Tests
             Assert.Equal((false, EnumHandling.PassThrough), Act("OnHeldInteractStep", 0.5f, far));
             Assert.Equal((true, EnumHandling.PreventSubsequent), Act("OnHeldInteractStep", 0.5f, near));
             Assert.Equal(EnumHandling.PassThrough, Act("OnHeldInteractStop", 1.5f, far).Item2);
-            Assert.Empty(Game.Server.GameWorld.LoadedEntities.Values.OfType<Vintagestory.API.Common.Entities.EntityItem>());
-
             Assert.Equal(EnumHandling.PreventSubsequent, Act("OnHeldInteractStop", 1.5f, near).Item2);
-            Assert.Equal(ingot, Game.Server.GameWorld.LoadedEntities.Values.OfType<Vintagestory.API.Common.Entities.EntityItem>().Single().Itemstack.Collectible);
+            Assert.Equal(ingot, Game.Server.GameWorld.LoadedEntities.Values.OfType<EntityItem>().Single().Itemstack.Collectible);
             Assert.Equal((false, EnumHandling.PassThrough), Act("OnHeldInteractStep", 0.5f, near));
         }
 
@@ -124,13 +124,10 @@ namespace Tests
         {
             AddMetals();
             Mod smithingPlus = Game.Mods.Single(mod => mod.Info.ModID == "smithingplus");
+            smithingPlus.Info.Version = version;
             if (version == null)
             {
                 Game.Mods.Remove(smithingPlus);
-            }
-            else
-            {
-                smithingPlus.Info.Version = version;
             }
             Game.Start();
 

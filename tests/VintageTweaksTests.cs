@@ -81,7 +81,6 @@ namespace Tests
             Fill(backpack, (5, stick, 4), (7, flax, 9));
             backpack.bagInv.SaveSlotIntoBag((ItemSlotBagContent)backpack[5]);
             backpack.bagInv.SaveSlotIntoBag((ItemSlotBagContent)backpack[7]);
-            player.Inventory.OpenInventory(backpack);
 
             Game.MouseDown(EnumMouseButton.Middle, backpack[7]);
             backpack.MarkSlotDirty(0);
@@ -95,7 +94,6 @@ namespace Tests
             var hotbar = player.Inventory.Hotbar;
             player.Inventory.ActiveSlotNumber = 0;
             Fill(hotbar, (0, stick, 5), (2, flax, 10), (4, stick, 3), (5, flax, 7));
-            player.Inventory.OpenInventory(hotbar);
 
             Game.MouseDown(EnumMouseButton.Middle, hotbar[4]);
 

@@ -1,5 +1,5 @@
-// BloodTrail's config job: the server's config reaches the joining player, the ConfigLib server page saves
-// an edited value through the server, and Integrated Mod Manager's event reloads a changed client file.
+// BloodTrail's config: synced on join, saved from the ConfigLib server page, reloaded on imm.bloodtrail.
+// It runs last, since it changes both config files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +14,7 @@ namespace Host
 {
     public static class ConfigJob
     {
-        /// <summary>The user opens the server page's "Bleed damage" section.</summary>
+        // The user opens the server page's second section.
         public static void Setup(StandInGame game)
         {
             ImGui("OpenHeaders").Add(Lang.Get("bloodtrail:Config.Setting.Tab.DOT"));
@@ -24,7 +24,6 @@ namespace Host
         {
             int duration = Core("ConfigServer").BleedingDuration;
             string clientFile = Path.Combine(game.ModConfigPath, "BloodTrail-Client.json");
-            string clientJson = File.ReadAllText(clientFile);
             Console.WriteLine($"BloodTrail: the client holds the server's BleedingDuration {duration}");
 
             ImGui("Typed")["Bleeding duration"] = 20;
@@ -34,18 +33,10 @@ namespace Host
             Console.WriteLine($"BloodTrail: after Save, BloodTrail-Server.json has BleedingDuration {file["BleedingDuration"]}, the client's copy {Core("ConfigServer").BleedingDuration}");
 
             File.WriteAllText(clientFile, """{ "BleedTickInMS": 200 }""");
-            Reload(game);
+            ((dynamic)System(game, "IntegratedModManagerSystem")).OnConfigFileChanged("bloodtrail");
             Console.WriteLine($"BloodTrail: after imm.bloodtrail, the client's BleedTickInMS is {Core("ConfigClient").BleedTickInMS}");
-
-            // Both files back as they were, for the jobs after this one.
-            ImGui("Typed")["Bleeding duration"] = duration;
-            Draw(game, null);
-            Draw(game, "Save");
-            File.WriteAllText(clientFile, clientJson);
-            Reload(game);
         }
 
-        private static void Reload(StandInGame game) => ((dynamic)System(game, "IntegratedModManagerSystem")).OnConfigFileChanged("bloodtrail");
 
         private static dynamic ImGui(string field) => AccessTools.TypeByName("ImGuiNET.ImGui").GetField(field).GetValue(null);
 

@@ -14,21 +14,23 @@ namespace Host
             var game = new StandInGame();
             Console.WriteLine($"ModConfig folder: {game.ModConfigPath}");
             // Setup of each job:
-            ConfigJob.Setup(game);
-            SortJob.Setup(game);
             CorpseJob.Setup(game);
             BarrelJob.Setup(game);
             BleedingJob.Setup(game);
+            SortJob.Setup(game);
+            SmithingJob.Setup(game);
+            ConfigJob.Setup(game);
 
             game.Start();
             Player player = game.JoinPlayer("player", Privilege.controlserver);
             game.RunFor(100);
             // Run of each job:
-            ConfigJob.Run(game, player);
-            SortJob.Run(game, player);
             CorpseJob.Run(game, player);
             BarrelJob.Run(game, player);
             BleedingJob.Run(game, player);
+            SortJob.Run(game, player);
+            SmithingJob.Run(game, player);
+            ConfigJob.Run(game, player);
 
             game.Dispose();
         }

@@ -26,9 +26,9 @@ namespace Host
         public static void Run(StandInGame game, Player player)
         {
             player.Inventory.OpenInventory(chest);
-            Console.WriteLine($"[SortJob] chest before the middle click: {string.Join(", ", chest)}");
+            Console.WriteLine($"Sort: chest before the middle click: {string.Join(", ", chest)}");
             game.MouseDown(EnumMouseButton.Middle, chest[3]);
-            Console.WriteLine($"[SortJob] chest after the middle click:  {string.Join(", ", chest)}");
+            Console.WriteLine($"Sort: chest after the middle click:  {string.Join(", ", chest)}");
         }
     }
 }

@@ -11,9 +11,7 @@ namespace Vintagestory.API.Common.Entities
 {
     public enum EnumDespawnReason
     {
-        Death,
-        Expire,
-        Removed
+        Expire
     }
 
     public class EntityDespawnData

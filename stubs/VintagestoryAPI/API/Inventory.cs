@@ -18,9 +18,7 @@ namespace Vintagestory.API.Common
     [Flags]
     public enum EnumModifierKey
     {
-        CTRL = 1,
-        SHIFT = 2,
-        ALT = 4
+        SHIFT = 2
     }
 
     public enum EnumMouseButton
@@ -256,8 +254,6 @@ namespace Vintagestory.API.Common
         public bool HasOpened(IPlayer player) => openedByPlayerUIDs.Contains(player.PlayerUID);
 
         public void Open(IPlayer player) => openedByPlayerUIDs.Add(player.PlayerUID);
-
-        public void Close(IPlayer player) => openedByPlayerUIDs.Remove(player.PlayerUID);
 
         /// <summary>Each stack becomes an item entity lying at the position; the slots are emptied.</summary>
         public virtual void DropAll(Vec3d pos)

@@ -17,8 +17,6 @@ namespace Vintagestory.API.Common
     public enum EnumHandling
     {
         PassThrough,
-        Handled,
-        PreventDefault,
         PreventSubsequent
     }
 
@@ -57,9 +55,7 @@ namespace Vintagestory.API.Common
 
     public class ModInfo
     {
-        public string Type { get; set; }
         public string ModID { get; set; }
-        public string Name { get; set; }
         public string Version { get; set; }
     }
 
@@ -67,7 +63,6 @@ namespace Vintagestory.API.Common
     {
         public ModInfo Info { get; internal set; }
         public ILogger Logger { get; internal set; }
-        public string FolderPath { get; internal set; }
         internal Assembly[] Assemblies = Array.Empty<Assembly>();
     }
 

@@ -69,8 +69,7 @@ namespace Vintagestory.API.Common
 
     public enum EnumMergePriority
     {
-        AutoMerge,
-        DirectMerge
+        AutoMerge
     }
 
     public class CollectibleObject
@@ -102,7 +101,6 @@ namespace Vintagestory.API.Common
     {
         public ICoreAPI Api;
         public BlockPos Pos;
-        public Block Block;
 
         public virtual void Initialize(ICoreAPI api) => Api = api;
     }

@@ -130,8 +130,6 @@ namespace Vintagestory.Host
             }
         }
 
-        public int ListenerCount => timers.Count + busListeners.Count;
-
         internal void TriggerPlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
 
         internal void TriggerBlockTexturesLoaded() => BlockTexturesLoaded?.Invoke();

@@ -84,8 +84,7 @@ namespace Vintagestory.Host
         {
             var mod = new Mod
             {
-                Info = JsonConvert.DeserializeObject<ModInfo>(File.ReadAllText(Path.Combine(folder, "modinfo.json"))),
-                FolderPath = folder
+                Info = JsonConvert.DeserializeObject<ModInfo>(File.ReadAllText(Path.Combine(folder, "modinfo.json")))
             };
             mod.Assemblies = Directory.GetFiles(folder, "*.dll").Select(Assembly.LoadFrom).ToArray();
             Mods.Add(mod);
@@ -124,7 +123,6 @@ namespace Vintagestory.Host
         public T PlaceBlockEntity<T>(BlockPos pos, T blockEntity) where T : BlockEntity
         {
             blockEntity.Pos = pos;
-            blockEntity.Block = Blocks.GetValueOrDefault(pos) ?? Air;
             blockEntity.Initialize(Server);
             BlockEntities[pos] = blockEntity;
             return blockEntity;
@@ -206,13 +204,15 @@ namespace Vintagestory.Host
             api.Loader.Systems.ForEach(system => system.AssetsFinalize(api));
         }
 
-        /// <summary>A player joins: its entity on both sides, a hotbar and a backpack inventory, then PlayerJoin.</summary>
+        /// <summary>A player joins: its entity on both sides, its own hotbar and backpack inventories opened, then PlayerJoin.</summary>
         public Player JoinPlayer(string name, params string[] privileges)
         {
             var player = new Player(name, privileges);
             player.Entity = (EntityPlayer)Spawn(new EntityPlayer { Player = player }, new EntityPlayer { Player = player }, null, 0, 0, 0);
             player.Inventory.Hotbar = new InventoryGeneric(10, "hotbar", name, Server);
             player.Inventory.Backpack = new InventoryPlayerBackpacks("backpack", name, Server);
+            player.Inventory.Hotbar.Open(player);
+            player.Inventory.Backpack.Open(player);
             Players.Add(player);
             Player ??= player;
             Server.Events.TriggerPlayerJoin(player);
@@ -306,6 +306,7 @@ namespace Vintagestory.Host
             foreach (CoreApi api in new CoreApi[] { Server, Client })
             {
                 api.Loader.Systems.ForEach(system => system.Dispose());
+                api.Loader.Systems.Clear();
             }
             Tick();
         }

@@ -97,8 +97,9 @@ namespace BloodTrail
             BloodTrailTickManager.Dispose();
             if (_immListener != null && Api != null)
             {
+                var immListener = _immListener;
                 Api.Event.EnqueueMainThreadTask(() => {
-                    Api.Event.UnregisterEventBusListener(_immListener);
+                    Api.Event.UnregisterEventBusListener(immListener);
                 }, "Unregister IMM listener");
                 _immListener = null;
             }
