@@ -154,6 +154,21 @@ namespace Tests
         }
 
         [Theory]
+        [InlineData("RainbowBlood")]
+        [InlineData("ConfettiBlood")]
+        public void RainbowAndConfettiBloodOverrideTheColour(string mode)
+        {
+            Start(clientConfig: $$"""{ "BleedTickInMS": 20, "{{mode}}": true, "BloodParticlesColor": { "X": 0, "Y": 1, "Z": 0, "W": 1 } }""");
+
+            Hit(3);
+            Game.RunFor(100);
+
+            var colours = Particles.Select(particle => particle.Color).Distinct().ToList();
+            Assert.DoesNotContain(unchecked((int)0xFF00FF00), colours);
+            Assert.Equal(mode == "RainbowBlood", colours.SequenceEqual(new[] { unchecked((int)0xFFFF0000) }));
+        }
+
+        [Theory]
         [InlineData("game:snowlayer-3", 0.375f, 1, 1.375)]
         [InlineData("game:tallgrass-short-free-snow2", 0.25f, 1, 1.25)]
         [InlineData("game:slab-stone-down", 0.5f, 1, 1.5)]

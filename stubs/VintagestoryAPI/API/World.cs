@@ -112,7 +112,6 @@ namespace Vintagestory.API.Common
 
     public class EntitySelection
     {
-        public Entity Entity;
     }
 
     public abstract class CollectibleBehavior
@@ -144,7 +143,6 @@ namespace Vintagestory.API.Common
     public class GridRecipe
     {
         public IRecipeIngredient[] RecipeIngredients;
-        public ItemStack Output;
     }
 
     public enum EnumDamageSource
