@@ -165,16 +165,9 @@ namespace Vintagestory.Host
                     target = target is JArray array ? array[int.Parse(part)] : target[part] ??= new JObject();
                 }
                 JToken value = patch["value"].DeepClone();
-                if (target is JArray list)
+                if (target is JArray list && path[^1] == "-")
                 {
-                    if (path[^1] == "-")
-                    {
-                        list.Add(value);
-                    }
-                    else
-                    {
-                        list.Insert(int.Parse(path[^1]), value);
-                    }
+                    list.Add(value);
                 }
                 else
                 {
