@@ -1,7 +1,6 @@
 // Stand-in for the game's engine: each side's core API, event loop, world and network end.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
@@ -88,7 +87,6 @@ namespace Vintagestory.Host
             public bool Once;
         }
 
-        private readonly Stopwatch clock = Stopwatch.StartNew();
         private readonly Dictionary<long, Timer> timers = new();
         private readonly Queue<Action> mainThreadTasks = new();
         private readonly List<(EventBusListenerDelegate Handler, double Priority, string Filter)> busListeners = new();
@@ -144,7 +142,7 @@ namespace Vintagestory.Host
                 mainThreadTasks.Dequeue()();
             }
 
-            long now = clock.ElapsedMilliseconds;
+            long now = Now;
             foreach (long id in timers.Keys.ToList())
             {
                 if (!timers.TryGetValue(id, out Timer timer) || now < timer.Next)
@@ -161,9 +159,12 @@ namespace Vintagestory.Host
             }
         }
 
+        /// <summary>Wall-clock milliseconds, the clock that the mods compare times with.</summary>
+        private static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
         private long AddTimer(Action<float> handler, int interval, int firstDelay, bool once)
         {
-            long now = clock.ElapsedMilliseconds;
+            long now = Now;
             timers[nextTimerId] = new Timer { Handler = handler, Interval = interval, Last = now, Next = now + firstDelay, Once = once };
             return nextTimerId++;
         }
