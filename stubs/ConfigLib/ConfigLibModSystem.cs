@@ -18,8 +18,6 @@ namespace ConfigLib
     {
         private readonly Dictionary<string, Action<string, ControlButtons>> pages = new();
 
-        public IEnumerable<string> Pages => pages.Keys;
-
         public void RegisterCustomConfig(string domain, Action<string, ControlButtons> drawDelegate) => pages[domain] = drawDelegate;
 
         /// <summary>Draws one frame of a registered page, with the given buttons pressed; answers what was drawn.</summary>

@@ -55,7 +55,6 @@ namespace Vintagestory.API.Common
     public class ItemStackMoveOperation
     {
         public IWorldAccessor World;
-        public EnumMouseButton MouseButton;
         public EnumModifierKey Modifiers;
         public EnumMergePriority CurrentPriority;
         public int RequestedQuantity;
@@ -64,7 +63,7 @@ namespace Vintagestory.API.Common
 
         public ItemStackMoveOperation(IWorldAccessor world, EnumMouseButton mouseButton, EnumModifierKey modifiers, EnumMergePriority currentPriority, int requestedQuantity = 0)
         {
-            (World, MouseButton, Modifiers, CurrentPriority, RequestedQuantity) = (world, mouseButton, modifiers, currentPriority, requestedQuantity);
+            (World, Modifiers, CurrentPriority, RequestedQuantity) = (world, modifiers, currentPriority, requestedQuantity);
         }
 
         public bool ShiftDown => (Modifiers & EnumModifierKey.SHIFT) != 0;

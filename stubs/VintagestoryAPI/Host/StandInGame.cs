@@ -307,7 +307,7 @@ namespace Vintagestory.Host
 
     public class PlayerWorldData : IWorldPlayerData
     {
-        public float PickingRange { get; set; } = 4.5f;
+        public float PickingRange { get; } = 4.5f;
     }
 
     public class PlayerInventoryManager : IPlayerInventoryManager
