@@ -88,6 +88,22 @@ namespace Tests
             Assert.Equal(13, Core("ConfigServer").BleedingDuration);
         }
 
+        [Fact]
+        public void ClientPageSavesRestoresAndPutsTheDefaultsBack()
+        {
+            Game.Start();
+            Game.JoinPlayer("guest");
+
+            Core("ConfigClient").BleedTickInMS = 200;
+            Draw("bloodtrail-client", "Save");
+            Assert.Equal(200, FileValue("BloodTrail-Client.json", "BleedTickInMS"));
+            Core("ConfigClient").BleedTickInMS = 99;
+            Draw("bloodtrail-client", "Restore");
+            Assert.Equal(200, Core("ConfigClient").BleedTickInMS);
+            Draw("bloodtrail-client", "Defaults");
+            Assert.Equal(80, Core("ConfigClient").BleedTickInMS);
+        }
+
         [Theory]
         [InlineData("bloodtrail-server", "Bleeding duration", -5, "Int32 Bleeding duration = 1")]
         [InlineData("bloodtrail-server", "Bleed damage interval", 0f, "Single Bleed damage interval = 0.1")]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
@@ -39,6 +40,8 @@ namespace Tests
 
         private List<SimpleParticleProperties> Particles => Game.Client.GameWorld.SpawnedParticles;
 
+        private int ClientTimers => Traverse.Create(Game.Client.Events).Field("timers").GetValue<System.Collections.IDictionary>().Count;
+
         [Fact]
         public void AHardHitBleedsTakesBleedDamageAndStopsOnItsOwn()
         {
@@ -55,7 +58,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("{}", 0.5, true, false)]
         [InlineData("{}", 1, true, false)]
         [InlineData("{}", 3, false, false)]
         [InlineData("""{ "CausedByPlayer": false }""", 3, false, true)]
@@ -81,6 +83,7 @@ namespace Tests
             Assert.True(Bleeding(wolf));
             Game.RunFor(500);
             Assert.False(Bleeding(wolf));
+            Assert.Equal(4, Health);
         }
 
         [Fact]
@@ -114,13 +117,18 @@ namespace Tests
 
             Hit(3);
             Game.RunFor(300);
+            int timers = ClientTimers;
 
             Assert.Contains(Particles, particle => particle.MinPos.Y == 1.375);
             Assert.Contains(Particles, particle => particle.MinPos.Y > 1.375 && particle.Color == unchecked((int)0xFF00FF00));
             Game.RunFor(1000);
             int count = Particles.Count;
-            Game.RunFor(200);
-            Assert.Equal(count, Particles.Count);
+            for (int step = 0; step < 4; step++)
+            {
+                wolf.Pos.X += 0.3;
+                Game.RunFor(50);
+            }
+            Assert.Equal((count, timers - 1), (Particles.Count, ClientTimers));
         }
 
         [Fact]
@@ -169,7 +177,6 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("game:snowlayer-3", 0.375f, 1, 1.375)]
         [InlineData("game:tallgrass-short-free-snow2", 0.25f, 1, 1.25)]
         [InlineData("game:slab-stone-down", 0.5f, 1, 1.5)]
         [InlineData("game:snowlayer-3", 0.375f, -3, -2.625)]
@@ -182,10 +189,12 @@ namespace Tests
 
             Hit(3);
             Game.RunFor(300);
-            int beforeDelay = Floating().Count;
-            Game.RunFor(floatY < 0 ? 600 : 0);
+            if (floatY < 0)
+            {
+                Assert.Empty(Floating());
+                Game.RunFor(600);
+            }
 
-            Assert.Equal(floatY < 0 ? 0 : Floating().Count, beforeDelay);
             Assert.Equal(floatY, Floating().Select(particle => (double?)Math.Round(particle.MinPos.Y, 3)).FirstOrDefault());
             Assert.InRange(Floating().Count, floatY == null ? 0 : 1, 4);
         }

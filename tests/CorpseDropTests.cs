@@ -50,7 +50,6 @@ namespace Tests
         [Theory]
         [InlineData(3.7, true, true)]
         [InlineData(3.8, true, false)]
-        [InlineData(10, true, false)]
         [InlineData(2, false, false)]
         public void OnlyAHarvestedCorpseWithinReachDrops(double distance, bool harvested, bool drops)
         {

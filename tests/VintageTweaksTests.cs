@@ -58,13 +58,14 @@ namespace Tests
         {
             InventoryBase chest = PlaceOpened(new BlockPos(1, 0, 0), new BlockEntityGenericTypedContainer(4));
             InventoryBase table = PlaceOpened(new BlockPos(0, 0, 1), new StickOnlyInFirstSlotContainer());
-            Fill(chest, (0, stick, 3), (1, flax, 20), (3, flax, 50));
+            Fill(chest, (0, stick, 3), (1, flax, 20), (2, stick, 5), (3, flax, 50));
+            chest[2].Itemstack.Attributes.SetBool("marked", true);
             Fill(table, (1, flax, 10), (3, stick, 5));
 
             Game.MouseDown(EnumMouseButton.Middle, chest[0]);
             Game.MouseDown(EnumMouseButton.Middle, table[1]);
 
-            Assert.Equal($"64{Flax}, 6{Flax}, 3{Stick}, empty", string.Join(", ", chest));
+            Assert.Equal($"64{Flax}, 6{Flax}, 5{Stick}, 3{Stick}", string.Join(", ", chest));
             Assert.Equal($"5{Stick}, 10{Flax}, empty, empty", string.Join(", ", table));
         }
 
