@@ -48,8 +48,9 @@ namespace Tests
             Item plate = Game.AddItem("game:plate-iron");
             SmithingRecipe anvil = Recipe(ingot, plate);
             var grid = new GridRecipe { RecipeIngredients = new IRecipeIngredient[] { new CraftingRecipeIngredient { ResolvedItemStack = new ItemStack(plate) } } };
+            var anyPlate = new GridRecipe { RecipeIngredients = new IRecipeIngredient[] { new CraftingRecipeIngredient { Code = "game:plate-*" }, new CraftingRecipeIngredient { Code = "game:*-iron" } } };
             Game.SmithingRecipes.Add(anvil);
-            Game.GridRecipes.Add(grid);
+            Game.GridRecipes.AddRange(new[] { grid, anyPlate });
             Game.Start();
             SmithingRecipe beforeFirstUse = Recipe(ingot, Game.AddItem("game:sheet-iron"));
             Game.SmithingRecipes.Add(beforeFirstUse);
@@ -59,7 +60,9 @@ namespace Tests
             Assert.Same(anvil, Call(Lookups, "GetSmithingRecipe", plate, Game.Server));
             Assert.Null(Call(Lookups, "GetSmithingRecipe", ingot, Game.Server));
             Assert.Equal(new[] { anvil, beforeFirstUse }, UsesOfIngot(Game.Server));
-            Assert.Equal(new[] { grid }, (IEnumerable<GridRecipe>)Call(Lookups, "GetGridRecipesAsIngredient", plate, Game.Server));
+            Assert.Equal(new[] { grid, anyPlate }, (IEnumerable<GridRecipe>)Call(Lookups, "GetGridRecipesAsIngredient", plate, Game.Server));
+            Assert.Equal(new[] { anyPlate }, (IEnumerable<GridRecipe>)Call(Lookups, "GetGridRecipesAsIngredient", ingot, Game.Server));
+            Assert.Empty((IEnumerable<GridRecipe>)Call(Lookups, "GetGridRecipesAsIngredient", Game.Collectibles["game:ironbloom"], Game.Server));
 
             Game.SmithingRecipes.Add(Recipe(ingot, plate));
             Assert.Equal(2, UsesOfIngot(Game.Server).Count());

@@ -62,7 +62,8 @@ namespace SmithingPlus.Util
 
         public static IEnumerable<GridRecipe> GetGridRecipesAsIngredient(this CollectibleObject collObj, ICoreAPI api)
         {
-            return api.World.GridRecipes.Where(recipe => recipe.RecipeIngredients.Any(ingredient => Equals(ingredient?.ResolvedItemStack?.Collectible?.Code, collObj.Code))).ToList();
+            return api.World.GridRecipes.Where(recipe => recipe.RecipeIngredients.Any(ingredient => Equals(ingredient?.ResolvedItemStack?.Collectible?.Code, collObj.Code)
+                || ingredient?.IsWildCard == true && ingredient.SatisfiesAsIngredient(new ItemStack(collObj), false))).ToList();
         }
 
         private static List<SmithingRecipe> SmithingRecipes(ICoreAPI api) => api.ModLoader.GetModSystem<RecipeRegistrySystem>().SmithingRecipes;

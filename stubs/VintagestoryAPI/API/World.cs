@@ -1,6 +1,7 @@
 // Stand-in for the Vintage Story API: the world, its blocks, items, recipes, players and particles.
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
@@ -42,6 +43,7 @@ namespace Vintagestory.API.Common
         ICoreAPI Api { get; }
         IBlockAccessor BlockAccessor { get; }
         List<GridRecipe> GridRecipes { get; }
+        List<CollectibleObject> Collectibles { get; }
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         void UnregisterGameTickListener(long listenerId);
         void SpawnParticles(SimpleParticleProperties particlePropertiesProvider);
@@ -133,11 +135,28 @@ namespace Vintagestory.API.Common
     public interface IRecipeIngredient
     {
         ItemStack ResolvedItemStack { get; }
+        bool IsWildCard { get; }
+        bool SatisfiesAsIngredient(ItemStack inputStack, bool checkStacksize = true);
     }
 
     public class CraftingRecipeIngredient : IRecipeIngredient
     {
+        public AssetLocation Code;
+        public int Quantity = 1;
+
         public ItemStack ResolvedItemStack { get; set; }
+
+        /// <summary>A code with a * stands for every collectible it matches, and resolves to no single stack.</summary>
+        public bool IsWildCard => Code?.Path.Contains('*') == true;
+
+        /// <summary>Matches the ingredient's code (a * matches any part of the path), and the stack size when asked.</summary>
+        public bool SatisfiesAsIngredient(ItemStack inputStack, bool checkStacksize = true)
+        {
+            AssetLocation code = inputStack?.Collectible.Code;
+            return code != null && code.Domain == Code.Domain
+                && Regex.IsMatch(code.Path, "^" + Regex.Escape(Code.Path).Replace("\\*", ".*") + "$")
+                && (!checkStacksize || inputStack.StackSize >= Quantity);
+        }
     }
 
     public class GridRecipe

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
@@ -109,20 +108,9 @@ namespace Vintagestory.GameContent
         }
     }
 
-    public class BarrelRecipeIngredient
+    public class BarrelRecipeIngredient : CraftingRecipeIngredient
     {
-        public AssetLocation Code;
-        public int Quantity = 1;
         public int? ConsumeQuantity;
-
-        /// <summary>Matches the ingredient's code (a * matches any part of the path), and the stack size when asked.</summary>
-        public bool SatisfiesAsIngredient(ItemStack inputStack, bool checkStacksize = true)
-        {
-            AssetLocation code = inputStack?.Collectible.Code;
-            return code != null && code.Domain == Code.Domain
-                && Regex.IsMatch(code.Path, "^" + Regex.Escape(Code.Path).Replace("\\*", ".*") + "$")
-                && (!checkStacksize || inputStack.StackSize >= Quantity);
-        }
     }
 
     public class BarrelRecipe

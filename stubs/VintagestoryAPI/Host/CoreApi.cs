@@ -186,6 +186,7 @@ namespace Vintagestory.Host
         public ICoreAPI Api => api;
         public IBlockAccessor BlockAccessor => this;
         public List<GridRecipe> GridRecipes => api.Game.GridRecipes;
+        public List<CollectibleObject> Collectibles => api.Game.Collectibles.Values.ToList();
         public IClientPlayer Player => api.Game.Player;
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)

@@ -172,6 +172,16 @@ namespace SmithingPlusBugFix
                     {
                         AddRecipe(index, code, recipe);
                     }
+                    else if (ingredient?.IsWildCard == true)
+                    {
+                        foreach (CollectibleObject collectible in api.World.Collectibles)
+                        {
+                            if (collectible?.Code != null && ingredient.SatisfiesAsIngredient(new ItemStack(collectible), false))
+                            {
+                                AddRecipe(index, collectible.Code, recipe);
+                            }
+                        }
+                    }
                 }
             }
 
@@ -189,7 +199,10 @@ namespace SmithingPlusBugFix
                 index[ingredientCode] = recipes;
             }
 
-            recipes.Add(recipe);
+            if (recipes.Count == 0 || recipes[^1] != recipe)
+            {
+                recipes.Add(recipe);
+            }
         }
 
         private static Dictionary<AssetLocation, TRecipe[]> ToArrayIndex<TRecipe>(
