@@ -47,6 +47,28 @@ namespace Tests
             Assert.False(Game.Client.GameWorld.LoadedEntities.ContainsKey(wolf.EntityId));
         }
 
+        [Fact]
+        public void EachSideLeavesThePatchUntilTheLastGoesAndOtherModsKeepTheirs()
+        {
+            EntityAgent wolf = Corpse(2, true);
+            var onInteract = AccessTools.Method(typeof(EntityBehaviorHarvestable), "OnInteract");
+            Assert.Single(Harmony.GetPatchInfo(onInteract).Prefixes);
+            void DisposeMod(CoreApi side)
+            {
+                ModSystem system = side.Loader.Systems.Single(system => system.Mod?.Info.ModID == "immersivecorpsedrop");
+                system.Dispose();
+                side.Loader.Systems.Remove(system);
+            }
+
+            DisposeMod(Game.Server);
+            Game.Interact(player, wolf);
+            Assert.Equal(2, Game.Server.GameWorld.LoadedEntities.Values.OfType<EntityItem>().Count());
+
+            DisposeMod(Game.Client);
+            Assert.Empty(Harmony.GetPatchInfo(onInteract).Prefixes);
+            Assert.Contains("smartbarrelshiftclick", Harmony.GetPatchInfo(AccessTools.Method(typeof(ItemSlot), nameof(ItemSlot.TryPutInto))).Owners);
+        }
+
         [Theory]
         [InlineData(3.7, true, true)]
         [InlineData(3.8, true, false)]

@@ -1,3 +1,5 @@
+using System.Linq;
+using HarmonyLib;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
@@ -68,6 +70,20 @@ namespace Tests
             Game.ShiftClick(player, Hand(item));
 
             Assert.Equal(moved, barrel.Inventory[0].StackSize);
+        }
+
+        [Fact]
+        public void BothSidesShareOnePatchThatStaysUntilTheLastSideIsDisposed()
+        {
+            AddRecipe("game:hide-raw-*", 2);
+            ModSystem serverSide = Game.Server.Loader.Systems.Single(system => system.Mod?.Info.ModID == "smartbarrelshiftclick");
+            Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(ItemSlot), nameof(ItemSlot.TryPutInto))).Prefixes);
+
+            serverSide.Dispose();
+            Game.Server.Loader.Systems.Remove(serverSide);
+            Game.ShiftClick(player, Hand("game:hide-raw-small"));
+
+            Assert.Equal(5, barrel.Inventory[0].StackSize);
         }
 
         [Theory]

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Threading;
 using HarmonyLib;
 using Vintagestory.API.Common;
 
@@ -12,18 +13,27 @@ public sealed class SmartBarrelShiftClickMod : ModSystem
 {
     internal const string HarmonyId = "smartbarrelshiftclick";
 
+    // Both sides share the patches in a single-player game: the first side to start applies them, the last to go removes them.
+    private static int startedSides;
+
     internal static ILogger? Logger { get; private set; }
 
     public override void Start(ICoreAPI api)
     {
         Logger = api.Logger;
-        new Harmony(HarmonyId).PatchAll(Assembly.GetExecutingAssembly());
+        if (Interlocked.Increment(ref startedSides) == 1)
+        {
+            new Harmony(HarmonyId).PatchAll(Assembly.GetExecutingAssembly());
+        }
         api.Logger.Notification("[Smart Barrel Shift Click] enabled");
     }
 
     public override void Dispose()
     {
-        new Harmony(HarmonyId).UnpatchAll(HarmonyId);
-        Logger = null;
+        if (Interlocked.Decrement(ref startedSides) == 0)
+        {
+            new Harmony(HarmonyId).UnpatchAll(HarmonyId);
+            Logger = null;
+        }
     }
 }

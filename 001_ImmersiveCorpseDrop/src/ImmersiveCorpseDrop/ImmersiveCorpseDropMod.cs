@@ -2,6 +2,7 @@ namespace Draroza.ImmersiveCorpseDrop;
 
 using HarmonyLib;
 using System.Reflection;
+using System.Threading;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
@@ -9,21 +10,33 @@ using Vintagestory.GameContent;
 
 public class ImmersiveCorpseDropMod : ModSystem
 {
+    // Both sides share the patches in a single-player game: the first side to start applies them, the last to go removes them.
+    private static int startedSides;
+
     public override void StartClientSide(ICoreClientAPI api)
     {
         base.StartClientSide(api);
-        new Harmony("draroza:ImmersiveCorpseDropMod").PatchAll(Assembly.GetExecutingAssembly());
+        if (Interlocked.Increment(ref startedSides) == 1)
+        {
+            new Harmony("draroza:ImmersiveCorpseDropMod").PatchAll(Assembly.GetExecutingAssembly());
+        }
     }
 
     public override void StartServerSide(ICoreServerAPI api)
     {
         base.StartServerSide(api);
-        new Harmony("draroza:ImmersiveCorpseDropMod").PatchAll(Assembly.GetExecutingAssembly());
+        if (Interlocked.Increment(ref startedSides) == 1)
+        {
+            new Harmony("draroza:ImmersiveCorpseDropMod").PatchAll(Assembly.GetExecutingAssembly());
+        }
     }
 
     public override void Dispose()
     {
-        new Harmony("draroza:ImmersiveCorpseDropMod").UnpatchAll();
+        if (Interlocked.Decrement(ref startedSides) == 0)
+        {
+            new Harmony("draroza:ImmersiveCorpseDropMod").UnpatchAll("draroza:ImmersiveCorpseDropMod");
+        }
     }
 }
 
