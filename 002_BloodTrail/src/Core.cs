@@ -45,7 +45,7 @@ namespace BloodTrail
                 ConfigLibCompatibility _ = new(api);
             }
 
-                        // Register with Integrated Mod Manager if present
+            // Register with Integrated Mod Manager if present
             if (api.ModLoader.IsModEnabled("integratedmodmanager"))
             {
                 _immListener = (string eventName, ref EnumHandling handling, IAttribute data) =>
@@ -105,6 +105,6 @@ namespace BloodTrail
             }
         }
 
-                private EventBusListenerDelegate _immListener;
+        private EventBusListenerDelegate _immListener;
     }
 }

@@ -29,7 +29,7 @@ class EntityBleedingBehaviorParticles : EntityBehavior
 
     public override void Initialize(EntityProperties properties, JsonObject attributes)
     {
-        if(entity.Api is ICoreClientAPI capi)
+        if(entity.Api is ICoreClientAPI)
         {
             entity.WatchedAttributes.RegisterModifiedListener(EntityBleedingBehavior.WA_isBleeding, OnBleedingStateChanged);
         }
@@ -95,10 +95,10 @@ class EntityBleedingBehaviorParticles : EntityBehavior
         if (entity.Pos == null)
             return;
 
-        var liquidPos = ShouldSpawnFloatingParticles(entity.Pos);
-        if (liquidPos != null)
+        var floatingPos = ShouldSpawnFloatingParticles(entity.Pos);
+        if (floatingPos != null)
         {
-            SpawnFloatingParticles(liquidPos);
+            SpawnFloatingParticles(floatingPos);
             return;
         }
         SpawnBloodParticles();

@@ -155,7 +155,7 @@ namespace BloodTrail.src.Config
             ImGui.Unindent();
 
             // Bleeding Tab
-            if (ImGui.CollapsingHeader(Lang.Get("bloodtrail:Config.Setting.Tab.DOT")))
+            if (ImGui.CollapsingHeader(Lang.Get(settingPrefix + "Tab.DOT")))
             {
                 ImGui.Indent();
                 config.BleedDamageEnabled = OnCheckBox(id, config.BleedDamageEnabled, "BleedDamageEnabled");

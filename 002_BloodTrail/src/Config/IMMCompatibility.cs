@@ -12,7 +12,7 @@ internal class IMMCompatibility
     {
         if (api.Side == EnumAppSide.Server)
         {
-            Core.ConfigServer = ModConfig.ReadConfig<ConfigServer>(api, "BloodTrail-Server.json");
+            Core.ConfigServer = ModConfig.ReadConfig<ConfigServer>(api, Core.ConfigServerName);
 
             var packet = new ClientServerConfigSync.NetworkApiConfigClientServerSync()
             {
@@ -23,9 +23,9 @@ internal class IMMCompatibility
 
         if (api.Side == EnumAppSide.Client)
         {
-            Core.ConfigClient = ModConfig.ReadConfig<ConfigClient>(api, "BloodTrail-Client.json");
+            Core.ConfigClient = ModConfig.ReadConfig<ConfigClient>(api, Core.ConfigClientName);
             
-            Core.ConfigServer = ModConfig.ReadConfig<ConfigServer>(api, "BloodTrail-Server.json");
+            Core.ConfigServer = ModConfig.ReadConfig<ConfigServer>(api, Core.ConfigServerName);
 
             var packet = new ClientServerConfigSync.NetworkApiConfigClientServerSync()
             {

@@ -37,8 +37,7 @@ public static class ModConfig
 
     private static T LoadConfig<T>(ICoreAPI api, string jsonConfig) where T : IModConfig
     {
-        T config = api.LoadModConfig<T>(jsonConfig);
-        return config;
+        return api.LoadModConfig<T>(jsonConfig);
     }
 
     private static void GenerateConfig<T>(ICoreAPI api, string jsonConfig, T previousConfig = null) where T : class, IModConfig

@@ -2,7 +2,6 @@ using System;
 using BloodTrail.src.managers;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.Util;
 
 namespace BloodTrail.src.Server
@@ -60,7 +59,7 @@ namespace BloodTrail.src.Server
             {
                 bleedDamageAccumulator -= Core.ConfigServer.BleedDamageTick;
 
-                var healthTree = ((TreeAttribute)entity.WatchedAttributes).GetTreeAttribute("health");
+                var healthTree = entity.WatchedAttributes.GetTreeAttribute("health");
                 if (healthTree is null) return;
 
                 float currentHealth = healthTree.GetFloat("currenthealth");
@@ -90,8 +89,8 @@ namespace BloodTrail.src.Server
         {
             if (Core.ConfigServer.BleedingChance < 100)
             {
-                int d = random.Next(0, 101); // 0 to 100 inclusive
-                if (d >= Core.ConfigServer.BleedingChance)
+                int roll = random.Next(0, 101); // 0 to 100 inclusive
+                if (roll >= Core.ConfigServer.BleedingChance)
                     return;
             }
 
@@ -99,14 +98,14 @@ namespace BloodTrail.src.Server
             if (!isBleeding)
             {
                 isBleeding = true;
-                ((TreeAttribute)entity.WatchedAttributes).SetBool(WA_isBleeding, true);
+                entity.WatchedAttributes.SetBool(WA_isBleeding, true);
                 entity.WatchedAttributes.MarkPathDirty(WA_isBleeding);
-                OnStartBleeding?.Invoke(this, new BleedingEventArgs(entity, bleedingStartTime!.Value));
+                OnStartBleeding?.Invoke(this, new BleedingEventArgs(entity, bleedingStartTime.Value));
             }
 
             if (timerID.HasValue)
             {
-                entity.Api.World.UnregisterGameTickListener(timerID!.Value);
+                entity.Api.World.UnregisterGameTickListener(timerID.Value);
                 timerID = null;
             }
 
@@ -129,13 +128,13 @@ namespace BloodTrail.src.Server
                 isBleeding = false;
                 if (timerID.HasValue)
                 {
-                    entity.Api.World.UnregisterGameTickListener(timerID!.Value);
+                    entity.Api.World.UnregisterGameTickListener(timerID.Value);
                     BloodTrailTickManager.Unregister(this);
                     timerID = null;
                 }
-                ((TreeAttribute)entity.WatchedAttributes).SetBool(WA_isBleeding, false);
+                entity.WatchedAttributes.SetBool(WA_isBleeding, false);
                 entity.WatchedAttributes.MarkPathDirty(WA_isBleeding);
-                OnStopBleeding?.Invoke(this, new BleedingEventArgs(entity, bleedingStartTime.GetValueOrDefault(), stopTime!.Value));
+                OnStopBleeding?.Invoke(this, new BleedingEventArgs(entity, bleedingStartTime.GetValueOrDefault(), stopTime.Value));
             }
         }
 

@@ -46,12 +46,12 @@ namespace BloodTrail.src.managers
 
         private static void OnGlobalTick(float dt)
         {
-            if (BloodTrailTickManager.activeBehaviors.Count == 0)
+            if (activeBehaviors.Count == 0)
                 return;
 
-            for (int i = BloodTrailTickManager.activeBehaviors.Count - 1; i >= 0; i--)
+            for (int i = activeBehaviors.Count - 1; i >= 0; i--)
             {
-                var behavior = BloodTrailTickManager.activeBehaviors[i];
+                var behavior = activeBehaviors[i];
                 if (behavior == null || behavior.entity == null || !behavior.entity.Alive)
                     continue;
 
@@ -61,18 +61,18 @@ namespace BloodTrail.src.managers
 
         public static void Dispose()
         {
-            if (BloodTrailTickManager.tickRegistered)
+            if (tickRegistered)
             {
-                BloodTrailTickManager.tickRegistered = false;
+                tickRegistered = false;
             }
-            if (BloodTrailTickManager.tickListenerId != -1)
+            if (tickListenerId != -1)
             {
                 Core.Api.Event.EnqueueMainThreadTask(() =>
                 {
-                    Core.Api.Event.UnregisterGameTickListener(BloodTrailTickManager.tickListenerId);
+                    Core.Api.Event.UnregisterGameTickListener(tickListenerId);
                 }, "BloodTrailDisposeTickManager");
             }
-            BloodTrailTickManager.activeBehaviors = new();
+            activeBehaviors = new();
         }
     }
 }
