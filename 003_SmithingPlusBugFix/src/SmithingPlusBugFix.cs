@@ -64,7 +64,7 @@ public sealed class SmithingPlusBugFixModSystem : ModSystem
             _sharedHarmony = harmony;
             TryApply("iron bloom temperature", () => WorkableTemperaturePatch.Apply(harmony));
             TryApply("recipe lookup indexes", () => RecipeLookupPatches.Apply(harmony));
-            TryApply("metal material caching", () => global::SmithingPlusBugFix.MetalMaterialCachePatches.Apply(harmony));
+            TryApply("metal material caching", () => MetalMaterialCachePatches.Apply(harmony));
             TryApply("chisel interaction timing", () => ChiselInteractionPatches.Apply(harmony));
         }
     }

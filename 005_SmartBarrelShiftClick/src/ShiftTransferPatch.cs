@@ -79,8 +79,8 @@ internal static class ShiftTransferPatch
 
         // With several possible amounts, hides and pelts take the largest one.
         string itemCode = sourceStack.Collectible.Code.Path;
-        bool hideAnchorCase = itemCode.Contains("hide", StringComparison.OrdinalIgnoreCase) || itemCode.Contains("pelt", StringComparison.OrdinalIgnoreCase);
-        return needed.Count > 1 && hideAnchorCase ? needed.Max() : null;
+        bool isHideOrPelt = itemCode.Contains("hide", StringComparison.OrdinalIgnoreCase) || itemCode.Contains("pelt", StringComparison.OrdinalIgnoreCase);
+        return needed.Count > 1 && isHideOrPelt ? needed.Max() : null;
     }
 
     private static void FindAssignments(

@@ -1,4 +1,4 @@
-// Issue 8 (VintageTweaks): a middle click on a slot of an opened chest sorts the chest.
+// VintageTweaks: a middle click on a slot of an opened chest sorts the chest.
 using System;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;

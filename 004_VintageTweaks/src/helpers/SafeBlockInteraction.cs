@@ -1,4 +1,3 @@
-using VintageTweaks.src.features.MiddleClickSort;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 

@@ -62,14 +62,14 @@ public sealed class MiddleClickSortTransaction
                 return;
             }
 
-            var backpackOwnerStacks = new HashSet<ItemSlot>();
+            var backpackOwnerSlots = new HashSet<ItemSlot>();
             foreach (var index in changedSlotIndexes)
             {
                 var slot = slots[index];
                 if (slot is ItemSlotBagContent bagContentSlot &&
                     SafePlayerInventory.TryGetBackpackContentOwner(slot.Inventory, bagContentSlot, out var ownerSlot) &&
                     ownerSlot.Itemstack is not null &&
-                    backpackOwnerStacks.Add(ownerSlot))
+                    backpackOwnerSlots.Add(ownerSlot))
                 {
                     backpackOwners.Add(new BackpackOwnerSnapshot(ownerSlot, ownerSlot.Itemstack.Clone()));
                 }
